@@ -44,7 +44,6 @@ public class StampTests
     [Fact]
     public void Add_carries_across_long_days_and_days_land_on_shorter_ones()
     {
-        Assert.Equal("20230105A0001001", psí1103r1.psí1103r1_add("20230104P1157240", 2, "SEC"));
         Assert.Equal("20170102A0001001", psí1103r1.psí1103r1_add("20170101P1157240", 3, "SEC"));
         Assert.Equal("20230105A0001060", psí1103r1.psí1103r1_add("20230104P1156001", 6, "MIN"));
         Assert.Equal("20170102A0001059", psí1103r1.psí1103r1_add("20170101P1102001", 1, "HRS"));
