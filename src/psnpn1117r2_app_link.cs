@@ -19,7 +19,7 @@ namespace Hub
         private readonly System.Net.Sockets.TcpClient tcp;
         private readonly System.Net.Sockets.NetworkStream stream;
         private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1);
-        private TaskCompletionSource<object> waiting;
+        private volatile TaskCompletionSource<object> waiting;
         private int waitingType;
         private bool closed;
 
@@ -141,8 +141,10 @@ namespace Hub
             {
                 if (closed) return null;
                 TaskCompletionSource<object> w = new TaskCompletionSource<object>();
-                waiting = w;
+                // The type is set before the slot, so the read loop never sees the new slot
+                // with the type of an earlier request.
                 waitingType = type;
+                waiting = w;
                 await psnpn1117r2.psnpn1117r2_send(stream, type, body);
                 // A timeout returns null and leaves the link open.
                 return await Task.WhenAny(w.Task, Task.Delay(timeout)) == w.Task ? w.Task.Result : null;
@@ -169,8 +171,7 @@ namespace Hub
         public void Dispose()
         {
             // Both the read loop and a failed request can call this, so only the first call acts.
-            if (closed) return;
-            closed = true;
+            lock (tcp) { if (closed) return; closed = true; }
             // Wakes a pending request with null instead of letting it wait out its timeout.
             waiting?.TrySetResult(null);
             try { tcp.Close(); } catch (Exception) { }
