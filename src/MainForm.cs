@@ -25,7 +25,7 @@ namespace Hub
                 link = await psnpn1117r2_app_link.Open(pin, true);
                 if (link == null) { status.Text = "No node answers for " + pin; return; }
                 status.Text = "Connected to " + pin;
-                // The link raises these on other threads.
+                // The link may raise these off the window's thread.
                 link.Node += body => BeginInvoke((Action)(() => Log(5, body)));
                 link.Pushed += (type, body) => BeginInvoke((Action)(() => Log(type, body)));
                 link.Closed += () => BeginInvoke((Action)(() => { status.Text = "Closed"; get.Enabled = set.Enabled = false; }));
