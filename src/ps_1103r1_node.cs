@@ -12,7 +12,7 @@ namespace Hub
         /// The key is the month (1 or 7). Day 1 of that month in a listed year carries one extra
         /// second.
         /// </summary>
-        private static readonly Dictionary<int, int[]> psí1103r1_Table_B_4__Days_Carrying_an_Official_Leap_Second = new Dictionary<int, int[]>
+        private static readonly Dictionary<int, int[]> LeapSecondDays = new Dictionary<int, int[]>
         {
             { 1, new[] { 1973, 1974, 1975, 1976, 1977, 1978, 1979, 1980, 1988, 1990, 1991, 1996, 1999, 2006, 2009, 2017 } },
             { 7, new[] { 1972, 1981, 1982, 1983, 1985, 1992, 1993, 1994, 1997, 2012, 2015 } },
@@ -28,17 +28,17 @@ namespace Hub
             return a / b;
         }
 
-        public static bool psí1103r1_B_a__leap_year(long y)
+        public static bool psí1103r1_leap_year(long y)
         {
             return y % 4 == 0 && y % 100 != 0 || y % 400 == 0;
         }
 
         private static long DaysInMonth(long y, long m)
         {
-            return m == 2 ? (psí1103r1_B_a__leap_year(y) ? 29 : 28) : (m == 4 || m == 6 || m == 9 || m == 11 ? 30 : 31);
+            return m == 2 ? (psí1103r1_leap_year(y) ? 29 : 28) : (m == 4 || m == 6 || m == 9 || m == 11 ? 30 : 31);
         }
 
-        public static long psí1103r1_B_a__Julian_Day_Number(long y, long m, long d)
+        public static long psí1103r1_julian_day_number(long y, long m, long d)
         {
             // Integer Julian Day Number. For example 2000-01-01 gives a=1, b=6799, c=10, so the
             // result is 2451545.
@@ -60,27 +60,27 @@ namespace Hub
             return Div(j * 98903691, 1000000000);
         }
 
-        public static bool psí1103r1_B_u_i__Stellar_Second(long j)
+        public static bool psí1103r1_stellar_second(long j)
         {
             return StellarCount(j) > StellarCount(j - 1);
         }
 
-        public static bool psí1103r1_B_u_ii__Official_Leap_Second(long y, long m, long d)
+        public static bool psí1103r1_official_leap_second(long y, long m, long d)
         {
-            return d == 1 && psí1103r1_Table_B_4__Days_Carrying_an_Official_Leap_Second.TryGetValue((int)m, out int[] years) && years.Contains((int)y);
+            return d == 1 && LeapSecondDays.TryGetValue((int)m, out int[] years) && years.Contains((int)y);
         }
 
-        public static long psí1103r1_B_u__Last_Minute(long j)
+        public static long psí1103r1_last_minute(long j)
         {
             var date = DateFromJdn(j); long y = date.y, m = date.m, d = date.d;
             // 240 seconds plus up to two extra seconds. With 86160, an ordinary day has 86400
             // seconds and the longest has 86402.
-            return 240 + (psí1103r1_B_u_i__Stellar_Second(j) ? 1 : 0) + (psí1103r1_B_u_ii__Official_Leap_Second(y, m, d) ? 1 : 0);
+            return 240 + (psí1103r1_stellar_second(j) ? 1 : 0) + (psí1103r1_official_leap_second(y, m, d) ? 1 : 0);
         }
 
-        public static long psí1103r1_B_ú__The_Day(long j)
+        public static long psí1103r1_day_length(long j)
         {
-            return 86160 + psí1103r1_B_u__Last_Minute(j);
+            return 86160 + psí1103r1_last_minute(j);
         }
 
         private static (long j, long c)? Fields(string stamp)
@@ -119,13 +119,13 @@ namespace Hub
             if (y < 1753 || y > 9999 || m < 1 || m > 12 || d < 1 || d > DaysInMonth(y, m)) return null;
             // Hours run 0 to 11, and minutes and seconds are 1-based.
             if (n > 11 || t < 1 || t > 60 || u < 1) return null;
-            long j = psí1103r1_B_a__Julian_Day_Number(y, m, d), c;
+            long j = psí1103r1_julian_day_number(y, m, d), c;
             // In the afternoon, hour 11 minute 57 is the last minute. It runs to the day's end:
             // 240 seconds, plus one for a stellar second and one for an official leap second.
             // Minutes 58 to 60 are rejected there.
             if (offset == "P" && n == 11 && t >= 57)
             {
-                if (t != 57 || u > psí1103r1_B_u__Last_Minute(j)) return null;
+                if (t != 57 || u > psí1103r1_last_minute(j)) return null;
                 c = 86160 + u;
             }
             else
@@ -141,7 +141,7 @@ namespace Hub
         private static string Stamp(long j, long c)
         {
             var date = DateFromJdn(j); long y = date.y, m = date.m, d = date.d;
-            if (y < 1753 || y > 9999 || c < 1 || c > psí1103r1_B_ú__The_Day(j)) throw new ArgumentOutOfRangeException(j + ":" + c);
+            if (y < 1753 || y > 9999 || c < 1 || c > psí1103r1_day_length(j)) throw new ArgumentOutOfRangeException(j + ":" + c);
             string o = c <= 43200 ? "A" : "P";
             long q = o == "A" ? c - 1 : c - 43201, n, t, u;
             // Positions from 42960 on fall in the last minute. For example c = 86161 gives q =
@@ -156,17 +156,17 @@ namespace Hub
         {
             long span;
             // Day lengths differ, so the overflow is carried one day at a time.
-            while (c > (span = psí1103r1_B_ú__The_Day(j))) { c -= span; j += 1; }
-            while (c < 1) { j -= 1; c += psí1103r1_B_ú__The_Day(j); }
+            while (c > (span = psí1103r1_day_length(j))) { c -= span; j += 1; }
+            while (c < 1) { j -= 1; c += psí1103r1_day_length(j); }
             return (j, c);
         }
 
-        public static bool psí1103r1_Ú_u__Stamps_Not_Accepted(string stamp)
+        public static bool psí1103r1_not_accepted(string stamp)
         {
             return Fields(stamp) == null;
         }
 
-        public static string psí1103r1_Ú_b__Sort_Key(string stamp)
+        public static string psí1103r1_sort_key(string stamp)
         {
             (long j, long c)? values = Fields(stamp);
             // The sort key re-renders the stamp in the fixed-width form, whichever input format
@@ -180,7 +180,7 @@ namespace Hub
             // A fixed offset of UTC+9. DateTime never gives second 60, so this never produces an
             // extra second.
             DateTime now = DateTime.UtcNow.AddHours(9);
-            return Stamp(psí1103r1_B_a__Julian_Day_Number(now.Year, now.Month, now.Day), now.Hour * 3600L + now.Minute * 60L + now.Second + 1L);
+            return Stamp(psí1103r1_julian_day_number(now.Year, now.Month, now.Day), now.Hour * 3600L + now.Minute * 60L + now.Second + 1L);
         }
 
         public static string psí1103r1_add(string stamp, long n, string unit)
@@ -205,9 +205,9 @@ namespace Hub
         private static long LeapDaysBefore(long j)
         {
             int count = 0;
-            foreach (KeyValuePair<int, int[]> item in psí1103r1_Table_B_4__Days_Carrying_an_Official_Leap_Second)
+            foreach (KeyValuePair<int, int[]> item in LeapSecondDays)
                 foreach (int y in item.Value)
-                    if (psí1103r1_B_a__Julian_Day_Number(y, item.Key, 1) < j) count += 1;
+                    if (psí1103r1_julian_day_number(y, item.Key, 1) < j) count += 1;
             return count;
         }
 

@@ -6,10 +6,10 @@ public class StampTests
     [Fact]
     public void Both_forms_give_one_sort_key_and_keys_sort_in_time_order()
     {
-        Assert.Equal("20230105P0103007", psí1103r1.psí1103r1_Ú_b__Sort_Key("20230105010307PM"));
-        Assert.Equal("20230105P0103007", psí1103r1.psí1103r1_Ú_b__Sort_Key("20230105P0103007"));
-        Assert.Equal("20230105P1157120", psí1103r1.psí1103r1_Ú_b__Sort_Key("202301051157120PM"));
-        string[] keys = { psí1103r1.psí1103r1_Ú_b__Sort_Key("20221231115760PM"), psí1103r1.psí1103r1_Ú_b__Sort_Key("20230101000101AM"), psí1103r1.psí1103r1_Ú_b__Sort_Key("20230101115960AM"), psí1103r1.psí1103r1_Ú_b__Sort_Key("20230101000101PM") };
+        Assert.Equal("20230105P0103007", psí1103r1.psí1103r1_sort_key("20230105010307PM"));
+        Assert.Equal("20230105P0103007", psí1103r1.psí1103r1_sort_key("20230105P0103007"));
+        Assert.Equal("20230105P1157120", psí1103r1.psí1103r1_sort_key("202301051157120PM"));
+        string[] keys = { psí1103r1.psí1103r1_sort_key("20221231115760PM"), psí1103r1.psí1103r1_sort_key("20230101000101AM"), psí1103r1.psí1103r1_sort_key("20230101115960AM"), psí1103r1.psí1103r1_sort_key("20230101000101PM") };
         Assert.Equal(keys, System.Linq.Enumerable.OrderBy(keys, k => k, System.StringComparer.Ordinal));
     }
 
@@ -22,23 +22,23 @@ public class StampTests
     [InlineData("20230101P1157241")]
     public void Rejected(string stamp)
     {
-        Assert.True(psí1103r1.psí1103r1_Ú_u__Stamps_Not_Accepted(stamp));
+        Assert.True(psí1103r1.psí1103r1_not_accepted(stamp));
     }
 
     [Fact]
     public void The_last_minute_has_240_241_or_242_seconds()
     {
-        Assert.Equal(240, psí1103r1.psí1103r1_B_u__Last_Minute(psí1103r1.psí1103r1_B_a__Julian_Day_Number(2023, 1, 1)));
-        Assert.Equal(241, psí1103r1.psí1103r1_B_u__Last_Minute(psí1103r1.psí1103r1_B_a__Julian_Day_Number(2023, 1, 4)));
-        Assert.Equal(241, psí1103r1.psí1103r1_B_u__Last_Minute(psí1103r1.psí1103r1_B_a__Julian_Day_Number(2015, 7, 1)));
-        Assert.Equal(242, psí1103r1.psí1103r1_B_u__Last_Minute(psí1103r1.psí1103r1_B_a__Julian_Day_Number(2017, 1, 1)));
-        Assert.False(psí1103r1.psí1103r1_Ú_u__Stamps_Not_Accepted("20170101P1157242"));
+        Assert.Equal(240, psí1103r1.psí1103r1_last_minute(psí1103r1.psí1103r1_julian_day_number(2023, 1, 1)));
+        Assert.Equal(241, psí1103r1.psí1103r1_last_minute(psí1103r1.psí1103r1_julian_day_number(2023, 1, 4)));
+        Assert.Equal(241, psí1103r1.psí1103r1_last_minute(psí1103r1.psí1103r1_julian_day_number(2015, 7, 1)));
+        Assert.Equal(242, psí1103r1.psí1103r1_last_minute(psí1103r1.psí1103r1_julian_day_number(2017, 1, 1)));
+        Assert.False(psí1103r1.psí1103r1_not_accepted("20170101P1157242"));
     }
 
     [Fact]
     public void Now_is_accepted()
     {
-        Assert.False(psí1103r1.psí1103r1_Ú_u__Stamps_Not_Accepted(psí1103r1.psí1103r1_now()));
+        Assert.False(psí1103r1.psí1103r1_not_accepted(psí1103r1.psí1103r1_now()));
     }
 
     [Fact]
