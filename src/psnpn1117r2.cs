@@ -8,7 +8,6 @@ using Org.BouncyCastle.Math.EC.Rfc8032;
 
 namespace Hub
 {
-    // fundamental:
     // - a frame is a 4-byte big-endian type, a 4-byte big-endian length, then UTF-8 JSON
     // - a statement is base64 JSON bytes with a base64 Ed25519 signature of exactly those bytes
 

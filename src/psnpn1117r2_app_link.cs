@@ -10,7 +10,6 @@ using System.Windows.Forms;
 
 namespace Hub
 {
-    // fundamental:
     // - a request waits for one matching response with a 5 s timeout
     // - node pushes arrive in the background and do not discard the pending response
 
@@ -33,8 +32,7 @@ namespace Hub
             stream = tcp.GetStream();
         }
 
-        // fundamental:
-        // - open discovery, then optional spawn, then rediscovery
+        // Discovery, then an optional spawn, then rediscovery.
         public static async Task<psnpn1117r2_app_link> Open(string pin, bool start)
         {
             Dictionary<string, object> info = psnpn1117r2.psnpn1117r2_read(pin);
