@@ -72,7 +72,7 @@ namespace Hub
 
         public static long psí1103r1_last_minute(long j)
         {
-            var date = DateFromJdn(j); long y = date.y, m = date.m, d = date.d;
+            (long y, long m, long d) = DateFromJdn(j);
             // 240 seconds plus up to two extra seconds. With 86160, an ordinary day has 86400
             // seconds and the longest has 86402.
             return 240 + (psí1103r1_stellar_second(j) ? 1 : 0) + (psí1103r1_official_leap_second(y, m, d) ? 1 : 0);
@@ -140,7 +140,7 @@ namespace Hub
 
         private static string Stamp(long j, long c)
         {
-            var date = DateFromJdn(j); long y = date.y, m = date.m, d = date.d;
+            (long y, long m, long d) = DateFromJdn(j);
             if (y < 1753 || y > 9999 || c < 1 || c > psí1103r1_day_length(j)) throw new ArgumentOutOfRangeException(j + ":" + c);
             string o = c <= 43200 ? "A" : "P";
             long q = o == "A" ? c - 1 : c - 43201, n, t, u;
